@@ -54,7 +54,7 @@ namespace PCGuard
             catch (Exception ex) { MessageBox.Show("복사하지 못했어요: " + ex.Message); }
         }
 
-        private static string BuildLive()
+        internal static string BuildLive()
         {
             StringBuilder sb = new();
             try
@@ -107,7 +107,7 @@ namespace PCGuard
             }
             catch { return null; }
         }
-        private static string BuildInfo(List<CheckItem> checks)
+        internal static string BuildInfo(List<CheckItem> checks)
         {
             StringBuilder sb = new();
             sb.AppendLine("[점검 결과 - 최근 7일]");

@@ -769,7 +769,7 @@ public class SeetrolSession
         return "";
     }
 
-    private static string LogPath => Path.Combine(Store.Dir, "seetrol_log.txt");
+    private static string LogPath => Path.Combine(Store.DataDir, "seetrol_log.txt");
 
     private static void Log(string msg)
     {
