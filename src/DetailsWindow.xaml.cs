@@ -14,7 +14,7 @@ namespace PCGuard
     {
         private readonly List<CheckItem> _checks;
         private readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(2) };
-        private bool _busy;
+        private bool _busy, _closed;
 
         public DetailsWindow(List<CheckItem> checks)
         {
@@ -23,14 +23,15 @@ namespace PCGuard
             Loaded += async (s, e) =>
             {
                 // The WMI queries are slow, so the info is built off the UI thread. The timer
-                // starts only after the info text is in place.
+                // starts only after the info text is in place, and not once the window is closed.
                 InfoBox.Text = await Task.Run(() => BuildInfo(_checks));
+                if (_closed) return;
                 _timer.Tick += async (s2, e2) => await RefreshLive();
                 _timer.Start();
                 await RefreshLive();
             };
             // Stopping the timer on close keeps ticks from updating a closed window.
-            Closed += (s, e) => _timer.Stop();
+            Closed += (s, e) => { _closed = true; _timer.Stop(); };
         }
 
         private async Task RefreshLive()
@@ -202,7 +203,12 @@ namespace PCGuard
 
             return sb.ToString();
         }
-        private static ManagementObjectCollection Q(string query) => new ManagementObjectSearcher(query).Get();
+        private static List<ManagementObject> Q(string query)
+        {
+            using var s = new ManagementObjectSearcher(query);
+            using var results = s.Get();
+            return results.Cast<ManagementObject>().ToList();
+        }
         /// <summary>
         /// Each section fails on its own: the error is written as a line and the later sections
         /// still run.

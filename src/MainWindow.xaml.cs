@@ -64,7 +64,8 @@ public partial class MainWindow : Window
         _eventDelay.Tick += async (_, _) => { _eventDelay.Stop(); await RunCheck(true); };
         StartEventWatch();
 
-        InitWeb();
+        InitWeb().ContinueWith(t => Dispatcher.BeginInvoke(() => System.Windows.MessageBox.Show("화면을 열지 못했어요: " + t.Exception!.GetBaseException().Message, "melvador 게임 지킴이")),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     // === 보스 키 (Ctrl+Alt+Z) ===
@@ -298,7 +299,9 @@ public partial class MainWindow : Window
                 StartRemote();
                 break;
             case "remoteStart":
-                // 코드 확인 없이 접수 기록 후 원격을 시작합니다.
+                // 매장이 접수 코드를 정하지 않았을 때만 코드 없이 접수 기록 후 원격을 시작합니다.
+                if (App.Settings.remoteCode != "")
+                { Post(new { cmd = "code", ok = false }); break; }
                 string sm = msg.TryGetProperty("message", out var sv2) ? sv2.GetString() ?? "" : "";
                 _codeOkAt = DateTime.Now;
                 App.Settings.history.Insert(0, new HistoryItem { time = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), message = sm });
