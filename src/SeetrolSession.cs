@@ -207,7 +207,7 @@ public class SeetrolSession
             Thread.Sleep(2000);
 
             bool li = s.LoggedInWindow() != IntPtr.Zero;
-            for (int m = 0; m < 5 && !li && !quit.WaitOne(0); m++)
+            for (int m = 0; m < ClickMethods && !li && !quit.WaitOne(0); m++)
             {
                 if (!IsWindow(s._main))
                 {
@@ -238,7 +238,7 @@ public class SeetrolSession
                     if (n == 0)
                     {
                         bool done = false;
-                        for (int m = 0; m < 5 && !done; m++)
+                        for (int m = 0; m < ClickMethods && !done; m++)
                             if (ClickButton(dlg, OkWords, m))
                             { done = WaitUntil(() => !IsWindow(dlg) || !IsWindowVisible(dlg), 2500); Log($"[도우미] 허용 방식{m + 1}: {(done ? "성공" : "창 그대로")}"); }
                     }
@@ -519,9 +519,8 @@ public class SeetrolSession
                 // 자동 로그인이 안 되면 고객이 직접 로그인을 누르도록 안내하고 기다린다
                 SnapshotAll("자동 로그인 안 됨 → 고객 직접 누름 안내");
                 LogProcessInfo();
-                // 9 is SW_RESTORE. The window is restored and brought forward so the user can
-                // press login.
-                ShowWindow(_main, 9);
+                // The window is restored and brought forward so the user can press login.
+                ShowWindow(_main, SW_RESTORE);
                 SetForegroundWindow(_main);
                 Raise("manual");   // 화면에 '로그인' 안내를 띄운다
                 while (!Dead && !loggedInWindow)
