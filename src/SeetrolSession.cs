@@ -172,11 +172,11 @@ public class SeetrolSession
         if (!Sec.SeetrolOk(own, out string why))
         { Log("[도우미] 시트롤 파일 확인 실패로 중단: " + why); return; }
 
-        EventWaitHandle ev, ej, quit;
+        EventWaitHandle accept, reject, quit;
         try
         {
-            ev = EventWaitHandle.OpenExisting(EvAccept);
-            ej = EventWaitHandle.OpenExisting(EvReject);
+            accept = EventWaitHandle.OpenExisting(EvAccept);
+            reject = EventWaitHandle.OpenExisting(EvReject);
             quit = EventWaitHandle.OpenExisting(EvQuit);
         }
         catch (Exception e) { Log("[도우미] 신호를 열지 못함: " + e.Message); return; }
@@ -222,7 +222,7 @@ public class SeetrolSession
             }
             if (!li) Log("[도우미] 자동 로그인 실패 → 고객 직접 누름 안내(앱이 처리)");
 
-            var sig = new WaitHandle[] { ev, ej, quit };
+            var sig = new WaitHandle[] { accept, reject, quit };
             var sw = Stopwatch.StartNew();
             int gone = 0;
             // The helper never stays alive longer than 4 hours, even if no quit signal arrives.
