@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         Web.CoreWebView2.NavigationStarting += (_, e) =>
         {
             // 메인 UI와 about: 페이지만 허용, 외부 URL은 차단
-            if (!e.Uri.StartsWith("https://gameguard.example/", StringComparison.OrdinalIgnoreCase)
+            if (!e.Uri.StartsWith($"https://{UiHost}/", StringComparison.OrdinalIgnoreCase)
                 && !e.Uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase))
                 e.Cancel = true;
         };
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         try
         {
             string src = e.Source ?? "";
-            if (src.StartsWith("http") && !src.StartsWith("https://gameguard.example/", StringComparison.OrdinalIgnoreCase)) return;
+            if (src.StartsWith("http") && !src.StartsWith($"https://{UiHost}/", StringComparison.OrdinalIgnoreCase)) return;
         }
         catch { }
         JsonElement msg;
